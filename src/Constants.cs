@@ -1,7 +1,7 @@
 static class Constants
 {
     /// <summary>
-    /// Sensors are found only at this fixed address, so changing it means rebuilding.
+    /// The sensor address used when no command-line argument gives one.
     /// </summary>
     public const string SENSOR_IP = "192.168.1.10";
     public const string GODLLPATH = "GoSdk.dll";

@@ -198,7 +198,7 @@ namespace ReceiveMeasurement
             pIPaddress = Marshal.AllocHGlobal(Marshal.SizeOf(addr));
             Marshal.StructureToPtr(addr, pIPaddress, false);
             // Parse the IP into the structure pointer.
-            status = (kStatus)kIpAddress_Parse(pIPaddress, Constants.SENSOR_IP);
+            status = (kStatus)kIpAddress_Parse(pIPaddress, args.Length > 0 ? args[0] : Constants.SENSOR_IP);
             if (status != kStatus.kOK)
             {
                 Console.WriteLine("kIpAddress_Parse Error:{0}", (int)status);
