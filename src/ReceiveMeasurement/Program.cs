@@ -283,6 +283,11 @@ namespace ReceiveMeasurement
                     }
                 }
             }
+            else
+            {
+                Console.WriteLine("GoSystem_ReceiveData Error:{0}", (int)status);
+                return (int)status;
+            }
             // Stop the sensor
             status = (kStatus)GoSystem_Stop(system);
             if (status != kStatus.kOK)

@@ -63,11 +63,11 @@ public class ReceiveMeasurementTests
     }
 
     [Fact]
-    public void StopsAndWaitsForEnterWhenNothingArrivesBeforeTheTimeout()
+    public void ReportsTheTimeoutWhenNothingArrivesBeforeIt()
     {
         var (output, exitCode) = Run("127.0.0.1", "127.0.0.1");
 
-        Assert.Equal("\nPress ENTER to continue\n", output);
-        Assert.Equal(1, exitCode);
+        Assert.Equal("GoSystem_ReceiveData Error:-993\n", output);
+        Assert.NotEqual(1, exitCode);
     }
 }
