@@ -51,6 +51,7 @@ typedef struct
 
 typedef struct
 {
+    int kind;
     uint32_t count;
     GoMsg* messages;
 } GoDataSet;
@@ -61,7 +62,7 @@ typedef struct
     GoDataSet batch;
 } GoSensor;
 
-enum { KIND_ASSEMBLY = 1, KIND_SYSTEM };
+enum { KIND_ASSEMBLY = 1, KIND_SYSTEM, KIND_DATASET };
 
 typedef struct
 {
@@ -69,7 +70,6 @@ typedef struct
     GoSensor* sensor;
     int dataEnabled;
     int started;
-    int delivered;
 } GoSystem;
 
 static void* NewObject(size_t size, int kind)
@@ -80,17 +80,22 @@ static void* NewObject(size_t size, int kind)
     return object;
 }
 
+static void FreeBatch(GoDataSet* batch)
+{
+    for (uint32_t i = 0; i < batch->count; ++i)
+    {
+        free(batch->messages[i].items);
+    }
+    free(batch->messages);
+}
+
 static void FreeSensor(GoSensor* sensor)
 {
     if (sensor == NULL)
     {
         return;
     }
-    for (uint32_t i = 0; i < sensor->batch.count; ++i)
-    {
-        free(sensor->batch.messages[i].items);
-    }
-    free(sensor->batch.messages);
+    FreeBatch(&sensor->batch);
     free(sensor);
 }
 
@@ -197,7 +202,6 @@ int32_t GoSystem_FindSensorByIpAddress(GoSystem* system, const kIpAddress* addre
     }
     FreeSensor(system->sensor);
     system->sensor = found;
-    system->delivered = 0;
     *sensor = found;
     return kOK;
 }
@@ -226,16 +230,19 @@ int32_t GoSystem_Stop(GoSystem* system)
     return kOK;
 }
 
-/* Delivers the sensor's one batch; with nothing to deliver, waits the timeout (in microseconds). */
+/* Hands the sensor's one batch to the caller, who destroys it; with nothing to deliver, waits the
+ * timeout (in microseconds). */
 int32_t GoSystem_ReceiveData(GoSystem* system, GoDataSet** data, uint64_t timeout)
 {
     GoSensor* sensor = system->sensor;
 
     if (sensor != NULL && sensor->connected && system->dataEnabled && system->started
-        && !system->delivered && sensor->batch.count > 0)
+        && sensor->batch.count > 0)
     {
-        system->delivered = 1;
-        *data = &sensor->batch;
+        *data = NewObject(sizeof(GoDataSet), KIND_DATASET);
+        (*data)->count = sensor->batch.count;
+        (*data)->messages = sensor->batch.messages;
+        memset(&sensor->batch, 0, sizeof(sensor->batch));
         return kOK;
     }
     struct timespec wait = { (time_t)(timeout / 1000000), (long)(timeout % 1000000) * 1000 };
@@ -283,12 +290,16 @@ GoMeasurementData* GoMeasurementMsg_At(GoMsg* msg, uint32_t index)
     return index < msg->count ? (GoMeasurementData*)msg->items + index : NULL;
 }
 
-/* Releases the object and what it owns: a system its sensor and the sensor's batch. */
+/* Releases the object and what it owns: a system its sensor, a received data set its messages. */
 int32_t GoDestroy(void* object)
 {
     if (object != NULL && *(int*)object == KIND_SYSTEM)
     {
         FreeSensor(((GoSystem*)object)->sensor);
+    }
+    else if (object != NULL && *(int*)object == KIND_DATASET)
+    {
+        FreeBatch(object);
     }
     free(object);
     return kOK;

@@ -296,6 +296,7 @@ namespace ReceiveMeasurement
                 return (int)status;
             }
             // Destroy all created kObjects
+            GoDestroy(data);
             GoDestroy(system);
             GoDestroy(kApi);
             Console.WriteLine("\nPress ENTER to continue");
