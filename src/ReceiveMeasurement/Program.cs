@@ -206,6 +206,7 @@ namespace ReceiveMeasurement
             }
             // Obtain the sensor by its IP address
             status = (kStatus)GoSystem_FindSensorByIpAddress(system, pIPaddress, ref sensor);
+            Marshal.FreeHGlobal(pIPaddress);
             if (status != kStatus.kOK)
             {
                 Console.WriteLine("GoSystem_FindSensorByIpAddress Error:{0}", (int)status);
