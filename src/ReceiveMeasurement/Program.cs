@@ -307,8 +307,8 @@ namespace ReceiveMeasurement
             {
                 Thread.Sleep(100);
             } while (Console.Read() != (int)ConsoleKey.Enter);
-            // One means success here, matching kOK rather than the usual zero.
-            return 1;
+            // A full run returns kOK rather than the usual zero.
+            return (int)kStatus.kOK;
         }
     }
 
