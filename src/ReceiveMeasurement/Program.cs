@@ -168,7 +168,6 @@ namespace ReceiveMeasurement
             IntPtr system = IntPtr.Zero;
             IntPtr sensor = IntPtr.Zero;
             IntPtr data = IntPtr.Zero;
-            IntPtr dataset = IntPtr.Zero;
             IntPtr msg = IntPtr.Zero;
             IntPtr pStamp = IntPtr.Zero;
             GoStamp gostamp;
@@ -241,13 +240,12 @@ namespace ReceiveMeasurement
                 // messages are printed, every other type falls through the switch and is ignored.
                 for (UInt32 index = 0; index < GoDataSet_Count(data); ++index)
                 {
-                    dataset = GoDataSet_At(data, index);
-                    switch (GoDataMsg_Type(dataset))
+                    msg = GoDataSet_At(data, index);
+                    switch (GoDataMsg_Type(msg))
                     {
                         case GoDataMessageTypes.GO_DATA_MESSAGE_TYPE_STAMP:
                             // For a message of this type the dataset entry itself is the stamp
                             // message, so it is passed straight to the stamp accessors.
-                            msg = dataset;
                             for (UInt32 i = 0; i < GoStampMsg_Count(msg); ++i)
                             {
                                 pStamp = GoStampMsg_At(msg, i);
@@ -263,7 +261,6 @@ namespace ReceiveMeasurement
                         case GoDataMessageTypes.GO_DATA_MESSAGE_TYPE_MEASUREMENT:
                             IntPtr pMeasData;
                             GoMeasurementData measData;
-                            msg = dataset;
 
                             // The count is read before the loop and again on each pass of the loop
                             // condition; both calls read the same message.
